@@ -80,7 +80,7 @@ namespace WiRNS
 						fullout = Encoding.Default.GetBytes(fout);
 					}
 				} else { 
-					string strFile = xparse[0].Replace('/', '\\');
+					string strFile = xparse[0].Replace('/', Path.DirectorySeparatorChar);
 					string mypath = WiRNSMain.aPath+strFile;
 					if(File.Exists(mypath))
 					{

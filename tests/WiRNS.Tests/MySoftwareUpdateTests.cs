@@ -47,5 +47,19 @@ namespace WiRNS
 		{
 			Assert.StartsWith("HTTP/1.1 500 ", Handle("GET /cgi-bin/2.0/getsw.pl HTTP/1.1\r\nX-Replay-Serial-Number RTV1\r\n\r\n"));
 		}
+
+		[Fact]
+		public void UpdateFilesChunkedWithInfoHeadersOrNotFound()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(NewDataFolder(), "swupdate", "5204")).FullName;
+			File.WriteAllText(Path.Combine(folder, "a.gz"), "ABCDEFGHIJ");
+			File.WriteAllText(Path.Combine(folder, "b.gz"), "abc");
+			File.WriteAllText(Path.Combine(folder, "b.gz.info"), "HTTP/1.1 200 OK\r\nDate: old\r\nContent-Length: 3\r\n");
+
+			Assert.Equal(WiRNSMain.HTTP11Header + "0000000a\r\nABCDEFGHIJ\r\n0\r\n\r\n", Handle("GET /swupdate/5204/a.gz HTTP/1.1\r\n\r\n"));
+			string reply = Handle("GET /swupdate/5204/b.gz HTTP/1.1\r\n\r\n");
+			Assert.Matches(new Regex("^HTTP/1.1 200 OK\r\nDate: [^\r]+GMT\r\nContent-Length: 3\r\n\r\nabc$"), reply);
+			Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", Handle("GET /swupdate/5204/c.gz HTTP/1.1\r\n\r\n"));
+		}
 	}
 }
