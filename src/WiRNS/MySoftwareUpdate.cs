@@ -81,8 +81,8 @@ namespace WiRNS
 					}
 				} else { 
 					string strFile = xparse[0].Replace('/', Path.DirectorySeparatorChar);
-					string mypath = WiRNSMain.aPath+strFile;
-					if(File.Exists(mypath))
+					string mypath = Path.GetFullPath(WiRNSMain.aPath+strFile);
+					if(mypath.StartsWith(Path.GetFullPath(WiRNSMain.aPath+Path.DirectorySeparatorChar)) && File.Exists(mypath))
 					{
 						BinaryReader srb = new BinaryReader(File.Open(mypath, FileMode.Open, FileAccess.Read));
 						fullvalue = srb.BaseStream.Length;

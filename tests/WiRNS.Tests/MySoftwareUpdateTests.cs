@@ -52,6 +52,7 @@ namespace WiRNS
 		public void UpdateFilesChunkedWithInfoHeadersOrNotFound()
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(NewDataFolder(), "swupdate", "5204")).FullName;
+			File.WriteAllText(Path.Combine(WiRNSMain.aPath, "..", "outside.gz"), "secret");
 			File.WriteAllText(Path.Combine(folder, "a.gz"), "ABCDEFGHIJ");
 			File.WriteAllText(Path.Combine(folder, "b.gz"), "abc");
 			File.WriteAllText(Path.Combine(folder, "b.gz.info"), "HTTP/1.1 200 OK\r\nDate: old\r\nContent-Length: 3\r\n");
@@ -60,6 +61,7 @@ namespace WiRNS
 			string reply = Handle("GET /swupdate/5204/b.gz HTTP/1.1\r\n\r\n");
 			Assert.Matches(new Regex("^HTTP/1.1 200 OK\r\nDate: [^\r]+GMT\r\nContent-Length: 3\r\n\r\nabc$"), reply);
 			Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", Handle("GET /swupdate/5204/c.gz HTTP/1.1\r\n\r\n"));
+			Assert.StartsWith("HTTP/1.1 404 Not Found\r\n", Handle("GET /swupdate/../../outside.gz HTTP/1.1\r\n\r\n"));
 		}
 	}
 }
