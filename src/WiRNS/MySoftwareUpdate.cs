@@ -59,18 +59,18 @@ namespace WiRNS
 					
 					string swfile = WiRNSMain.GetExists(GetSerialNumber(headers),"swupdate", false);
 					
-					string fileSize = null;
+					string manifest = null;
 					
 					if(swfile != null) {
-						fileSize = WiRNSMain.ReadFile(swfile, true);
+						manifest = WiRNSMain.ReadFile(swfile, true);
 					}
 					  
-					if(fileSize != null)
+					if(manifest != null)
 					{
 						WiRNSMain.WiRNSLogger.Log("[PLUGIN] MySoftwareUpdate using swupdate from file '"+swfile+"'"+remstr);
 						string strHeader = "HTTP/1.1 200 OK\r\nDate: "+dateString+"\r\nServer: RNS EPG Server (6.6.6) (Unix) mod_perl/1.29\r\nContent-Length: "+
-							fileSize.Length+"\r\nContent-Type: text/plain\r\n\r\n";
-						fullout = Encoding.Default.GetBytes(strHeader + fileSize);
+							manifest.Length+"\r\nContent-Type: text/plain\r\n\r\n";
+						fullout = Encoding.Default.GetBytes(strHeader + manifest);
 						int ut = WiRNSMain.UnixTime(DateTime.Now);
 						File.Move(swfile, swfile + "." + ut);
 						WiRNSMain.WiRNSLogger.Log("[PLUGIN] MySoftwareUpdate renamed '"+swfile+"' to 'swupdate."+ut+"'"+remstr);
