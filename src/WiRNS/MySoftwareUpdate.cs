@@ -46,7 +46,7 @@ namespace WiRNS
 			if(remip.Length > 0)
 				remstr = " for "+remip;
 			byte[] fullout = new byte[0];
-			long fullvalue = 0;
+			long fileLength = 0;
 			string dateString = String.Format("{0:r}", DateTime.Now.ToUniversalTime());
 			try
 			{
@@ -85,9 +85,9 @@ namespace WiRNS
 					if(mypath.StartsWith(Path.GetFullPath(WiRNSMain.aPath+Path.DirectorySeparatorChar)) && File.Exists(mypath))
 					{
 						BinaryReader srb = new BinaryReader(File.Open(mypath, FileMode.Open, FileAccess.Read));
-						fullvalue = srb.BaseStream.Length;
+						fileLength = srb.BaseStream.Length;
 						
-						data = srb.ReadBytes(checked((int)fullvalue));
+						data = srb.ReadBytes(checked((int)fileLength));
 						srb.Close();
 						
 						string addHeaders = WiRNSMain.ReadFile(mypath+".info");
@@ -110,7 +110,7 @@ namespace WiRNS
 						{
 							byte[] fixbytes = Encoding.Default.GetBytes(WiRNSMain.HTTP11Header);
 							byte[] endbyte = Encoding.Default.GetBytes("\r\n0\r\n\r\n");
-							byte[] fsbytes = Encoding.Default.GetBytes(getPaddedHex(fullvalue).ToLower()+"\r\n");
+							byte[] fsbytes = Encoding.Default.GetBytes(getPaddedHex(fileLength).ToLower()+"\r\n");
 							fullout = new byte[fixbytes.Length + fsbytes.Length + data.Length + endbyte.Length];
 							Array.Copy(fixbytes, fullout, fixbytes.Length);
 							Array.Copy(fsbytes, 0, fullout, fixbytes.Length, fsbytes.Length);
